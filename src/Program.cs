@@ -148,14 +148,14 @@ namespace TsAutoRestart
             // open for writing; a stricter share mode would fail while the client runs.
             var file = new FileStream(getNewestLogFile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             string line;
+            logFileArray.Clear();
             using (var sr = new StreamReader(file))
             {
                 while ((line = sr.ReadLine()) != null)
                 {
                  
-                    // logFileArray is never cleared, so each tick appends the whole file again;
-                    // the last element is still the newest line, but the list grows every ten
-                    // seconds.
+                    // logFileArray holds the lines of this read alone; its last element is the
+                    // newest line.
                     logFileArray.Add(line);
                 }
               
