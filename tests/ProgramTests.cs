@@ -28,7 +28,7 @@ namespace TsAutoRestart.Tests
         }
 
         [Fact]
-        public void FirstStartAsksSavesAndStartsTheClient()
+        public void FirstStartAsksAndStartsTheClient()
         {
             var run = Start();
             run.Answer("Gib den pfad zu deinem ts an", Path.Combine(root, "nowhere", "ts3client_win64"));
@@ -97,6 +97,7 @@ namespace TsAutoRestart.Tests
             Setup(run);
             run.Script.StandardInput.Write("x");
             Assert.True(run.Script.WaitForExit(5000));
+            Assert.Equal(0, run.Script.ExitCode);
         }
 
         Run Start()
