@@ -39,7 +39,7 @@ namespace TsAutoRestart.Tests
             Setup(run);
             Assert.Contains("die verbindung zu " + Server + " wird Hergestellt!", run.Output);
             WaitForClient();
-            Assert.Contains("Not running Going to restart...", run.Output);
+            run.WaitFor("Not running Going to restart...");
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace TsAutoRestart.Tests
             var run = Start();
             Setup(run);
             run.WaitFor("min ts version : TeamSpeak Client 3.5.6");
-            Assert.Contains("Bitte update dein teamspeak", run.Output);
+            run.WaitFor("Bitte update dein teamspeak");
             Assert.True(run.Script.WaitForExit(5000));
         }
 
@@ -153,7 +153,11 @@ namespace TsAutoRestart.Tests
         public void Dispose()
         {
             runs.ForEach(run => run.Kill());
-            foreach (int id in Clients().Keys) Process.GetProcessById(id).Kill();
+            foreach (int id in Clients().Keys)
+            {
+                try { Process.GetProcessById(id).Kill(); }
+                catch (ArgumentException) { } // it ended meanwhile
+            }
             Directory.Delete(root, true);
         }
 
