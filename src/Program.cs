@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
 
@@ -83,26 +84,24 @@ namespace TsAutoRestart
 
                 Console.WriteLine("Not running Going to restart...");
                 // The client is started with a ts3server link carrying the server, a fixed port
-                // 9987 and the nickname, so it connects on launch.
-                Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + settings.tsName+"");
+                // 9987 and the nickname, encoded for the link, so it connects on launch.
+                Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName)+"");
                 
             }
             else
             {
                 Console.WriteLine("ts already running");
-                if(checkIfConnectedSuccess(checkIfTSconnected()) == false)
+                bool connected = checkIfConnectedSuccess(checkIfTSconnected());
+                if(connected == false)
                 {
                     Console.WriteLine("Terminate process!");
                     stopTs3Process();
-                    Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + settings.tsName + "");
+                    Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName) + "");
 
                 }
                 else
                 {
-                    // This calls checkIfTSconnected a second time, which reads the log again and
-                    // sets latestLine, so the printed value usually reflects the repeat rule and
-                    // shows True.
-                    Console.WriteLine("Connected: "+checkIfConnectedSuccess(checkIfTSconnected()));
+                    Console.WriteLine("Connected: "+connected);
                 }
             }
         }
@@ -189,9 +188,9 @@ namespace TsAutoRestart
             {
                 while ((line = sr.ReadLine()) != null)
                 {
-                    // The version check passes only if the newest log contains this exact text, so
-                    // any other version string, older or newer, fails.
-                    if(line.Contains(minTsClient))
+                    // The version check passes if the newest log names this version or a newer one.
+                    var version = Regex.Match(line, @"TeamSpeak Client (\d+(?:\.\d+){1,3})");
+                    if(version.Success && Version.Parse(version.Groups[1].Value) >= Version.Parse(minTsClient.Substring(minTsClient.LastIndexOf(' ') + 1)))
                     {
                         b = true;
                         break;
@@ -207,14 +206,12 @@ namespace TsAutoRestart
         {
             int i = 0;
             bool running ;
-            string exe = System.IO.Path.GetFileName(settings.path);
+            string exe = System.IO.Path.GetFileNameWithoutExtension(settings.path);
             Process[] processes = Process.GetProcesses();
             foreach (Process process in processes)
             {
-                // Matching is by the fixed process name, not by the file name taken from
-                // settings.path, so a client started under another executable name is never seen
-                // as running.
-                if (process.ProcessName == "ts3client_win64")
+                // Matching is by the file name taken from settings.path, without its extension.
+                if (process.ProcessName == exe)
                 {
                     i++;
                     break;
@@ -236,7 +233,7 @@ namespace TsAutoRestart
             Process[] processes = Process.GetProcesses();
             foreach (Process process in processes)
             {
-                if(process.ProcessName == "ts3client_win64")
+                if(process.ProcessName == System.IO.Path.GetFileNameWithoutExtension(settings.path))
                 {
                     // Every process with that name is killed, including any client instance not
                     // started by this program.

@@ -15,7 +15,8 @@ namespace TsAutoRestart.Tests
         const string Link = "ts3server://" + Server + "?port=9987&nickname=" + Nickname;
         readonly string root = Directory.CreateTempSubdirectory("tsautorestart").FullName;
         readonly List<Run> runs = new();
-        string Client => Path.Combine(root, "client", "ts3client_win64");
+        string name = "ts3client_win64";
+        string Client => Path.Combine(root, "client", name);
         string Logs => Path.Combine(root, "client", "config", "logs");
 
         public ProgramTests()
@@ -56,7 +57,7 @@ namespace TsAutoRestart.Tests
         }
 
         [Fact]
-        public void AnOlderClientEndsTheProgram()
+        public void OnlyAnOlderClientEndsTheProgram()
         {
             File.WriteAllText(Path.Combine(Logs, "old.log"), "TeamSpeak Client 3.5.5\nconnected\n");
             var run = Start();
@@ -64,6 +65,9 @@ namespace TsAutoRestart.Tests
             run.WaitFor("min ts version : TeamSpeak Client 3.5.6");
             run.WaitFor("Bitte update dein teamspeak");
             Assert.True(run.Script.WaitForExit(5000));
+
+            File.WriteAllText(Path.Combine(Logs, "new.log"), "TeamSpeak Client 3.10.0\nconnected\n");
+            Start().WaitFor("Einstellungen geladen!");
         }
 
         [Fact]
@@ -75,9 +79,13 @@ namespace TsAutoRestart.Tests
             WaitForClient(first);
         }
 
-        [Fact]
-        public void ADisconnectedClientIsKilledAndStartedAgain()
+        [Theory]
+        [InlineData("ts3client_win64")]
+        [InlineData("teamspeak")] // the program finds the client by the file name it was given
+        public void ADisconnectedClientIsKilledAndStartedAgain(string file)
         {
+            name = file;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "ts3client_win64"), Client, true);
             var old = StartClient();
             var run = Start();
             Setup(run);
@@ -129,7 +137,7 @@ namespace TsAutoRestart.Tests
         Dictionary<int, string> Clients()
         {
             var clients = new Dictionary<int, string>();
-            foreach (var process in Process.GetProcessesByName("ts3client_win64"))
+            foreach (var process in Process.GetProcessesByName(name))
             {
                 try { clients[process.Id] = File.ReadAllText($"/proc/{process.Id}/cmdline"); }
                 catch (IOException) { } // it ended meanwhile
