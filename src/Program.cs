@@ -160,22 +160,21 @@ namespace TsAutoRestart
               
             }
 
-            int lenght = logFileArray.Count;
             // Throws if the newest log file is empty, since the list then has no last element.
-            String sss = logFileArray[lenght - 1].ToString();
+            String newestLine = logFileArray[logFileArray.Count - 1].ToString();
             
             // A line is reported only once: if the newest line is unchanged since the last tick,
             // an empty string is returned, which checkIfConnectedSuccess treats as connected.
-            if(sss != latestLine)
+            if(newestLine != latestLine)
             {
                
-                info = sss;
+                info = newestLine;
             }
             else
             {
                 info = "";
             }
-            latestLine = sss;
+            latestLine = newestLine;
             return info;
         }
 
