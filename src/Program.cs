@@ -20,7 +20,7 @@ namespace TsAutoRestart
         /// Fires every ten seconds on a thread-pool thread; ticks may overlap if one takes longer
         /// than the interval.
         /// </summary>
-        static System.Timers.Timer t = new System.Timers.Timer(10000);
+        static System.Timers.Timer timer = new System.Timers.Timer(10000);
         static ArrayList logFileArray = new ArrayList();
         static String[] errors = new string[] { "Disconnected or forced to leave", "Connect status: Disconnected", "No TSDNS found" };
         static TsAutoRestart.Properties.Settings settings = new TsAutoRestart.Properties.Settings();
@@ -30,7 +30,7 @@ namespace TsAutoRestart
         {
 
            
-            t.Elapsed += OnTimedEvent;
+            timer.Elapsed += OnTimedEvent;
             if (!checkConfigExists())
             {
                 Console.WriteLine("Gib den pfad zu deinem ts an. zb: C:\\Program Files (x86)\\teamspeak\\ts3client_win64.exe");
@@ -52,7 +52,7 @@ namespace TsAutoRestart
                         Console.WriteLine("min ts version : "+minTsClient+"\n\nBitte update dein teamspeak oder melde dich bei dem ersteller des Programs für Hilfe!");
                         return;
                     }
-                    t.Start();
+                    timer.Start();
                 }
                 else
                 {
@@ -68,7 +68,7 @@ namespace TsAutoRestart
                     return;
                 }
                 Console.WriteLine("Einstellungen geladen! Sobald dein teamspeak abstürzt wird es nun automatisch neugestartet und die verbindung zu " + settings.tsIp + " wird Hergestellt!");
-                t.Start();
+                timer.Start();
             }
             // Keeps the process alive so the timer keeps running; any key press ends the watchdog.
             Console.ReadKey();
