@@ -85,7 +85,7 @@ namespace TsAutoRestart
                 Console.WriteLine("Not running Going to restart...");
                 // The client is started with a ts3server link carrying the server, a fixed port
                 // 9987 and the nickname, encoded for the link, so it connects on launch.
-                Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName)+"");
+                Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName));
                 
             }
             else
@@ -96,7 +96,7 @@ namespace TsAutoRestart
                 {
                     Console.WriteLine("Terminate process!");
                     stopTs3Process();
-                    Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName) + "");
+                    Process.Start(settings.path, " ts3server://" + settings.tsIp + "?port=9987&nickname=" + Uri.EscapeDataString(settings.tsName));
 
                 }
                 else
