@@ -253,10 +253,10 @@ namespace TsAutoRestart
             return newest.FullName;
         }
 
-        private static void saveInfo(String ts, String pfad,String name,String logFile)
+        private static void saveInfo(String tsIp, String pfad,String name,String logFile)
         {
             settings.path = pfad;
-            settings.tsIp = ts;
+            settings.tsIp = tsIp;
             settings.tsName = name;
             settings.logFile = logFile;
             settings.Save();
