@@ -108,19 +108,19 @@ namespace TsAutoRestart
 
         private static bool checkConfigExists()
         {
-            bool b;
+            bool configExists;
             
             // Setup counts as done only when all four settings are non-empty; an empty answer at
             // any prompt makes the next start ask for everything again.
             if(settings.tsIp != "" && settings.path != "" && settings.tsName != "" && settings.logFile != "" )
             {
-                b = true;
+                configExists = true;
             }
             else
             {
-                b = false;
+                configExists = false;
             }
-            return b;
+            return configExists;
         }
 
         private static bool checkIfConnectedSuccess(string info)
@@ -180,7 +180,7 @@ namespace TsAutoRestart
 
         private static bool checkTSversion()
         {
-            bool b = false;
+            bool versionOk = false;
             var file = new FileStream(getNewestLogFile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             string line;
             using (var sr = new StreamReader(file))
@@ -191,14 +191,14 @@ namespace TsAutoRestart
                     var version = Regex.Match(line, @"TeamSpeak Client (\d+(?:\.\d+){1,3})");
                     if(version.Success && Version.Parse(version.Groups[1].Value) >= Version.Parse(minTsClient.Substring(minTsClient.LastIndexOf(' ') + 1)))
                     {
-                        b = true;
+                        versionOk = true;
                         break;
                     }
                 }
             }
             
 
-            return b;
+            return versionOk;
         }
         
         private static bool getProcessRunning()
@@ -264,16 +264,16 @@ namespace TsAutoRestart
 
         private static bool checkIfPathHasTsexe(String path)
         {
-            bool b;
+            bool exists;
             if (File.Exists(path))
             {
-                b = true;
+                exists = true;
             }
             else
             {
-                b = false;
+                exists = false;
             }
-            return b;
+            return exists;
         }
 
         
