@@ -181,6 +181,7 @@ namespace TsAutoRestart
         private static bool checkTSversion()
         {
             bool versionOk = false;
+            var minVersion = Version.Parse(minTsClient.Substring(minTsClient.LastIndexOf(' ') + 1));
             var file = new FileStream(getNewestLogFile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             string line;
             using (var sr = new StreamReader(file))
@@ -189,7 +190,7 @@ namespace TsAutoRestart
                 {
                     // The version check passes if the newest log names this version or a newer one.
                     var version = Regex.Match(line, @"TeamSpeak Client (\d+(?:\.\d+){1,3})");
-                    if(version.Success && Version.Parse(version.Groups[1].Value) >= Version.Parse(minTsClient.Substring(minTsClient.LastIndexOf(' ') + 1)))
+                    if(version.Success && Version.Parse(version.Groups[1].Value) >= minVersion)
                     {
                         versionOk = true;
                         break;
@@ -229,10 +230,11 @@ namespace TsAutoRestart
 
         private static void stopTs3Process()
         {
+            string exe = System.IO.Path.GetFileNameWithoutExtension(settings.path);
             Process[] processes = Process.GetProcesses();
             foreach (Process process in processes)
             {
-                if(process.ProcessName == System.IO.Path.GetFileNameWithoutExtension(settings.path))
+                if(process.ProcessName == exe)
                 {
                     // Every process with that name is killed, including any client instance not
                     // started by this program.
